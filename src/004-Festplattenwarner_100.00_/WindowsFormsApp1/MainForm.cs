@@ -1144,7 +1144,7 @@ namespace Festplattenwarner
             autostartBox.Checked = settings.StartWithWindows;
             autoEmptyBox.Checked = settings.AutoEmptyRecycleBinOnLowSpace;
             warningsOnlyBox.Checked = settings.ShowWarningsOnly;
-            IntervalOption selected = IntervalOptions().FirstOrDefault(delegate(IntervalOption o) { return o.Minutes == settings.CheckIntervalMinutes; }) ?? IntervalOptions().First(delegate(IntervalOption o) { return o.Minutes == 1440; });
+            IntervalOption selected = intervalCombo.Items.Cast<IntervalOption>().FirstOrDefault(delegate(IntervalOption o) { return o.Minutes == settings.CheckIntervalMinutes; }) ?? intervalCombo.Items.Cast<IntervalOption>().First(delegate(IntervalOption o) { return o.Minutes == 1440; });
             intervalCombo.SelectedItem = selected;
         }
 
