@@ -31,6 +31,7 @@ namespace Festplattenwarner
             chart.Dock = DockStyle.Fill;
             chart.ScaleModeChanged += delegate(string mode) { if (ScaleModeChanged != null) ScaleModeChanged(mode); };
             Controls.Add(chart);
+            chart.BringToFront();
             Deactivate += delegate { Hide(); };
         }
 

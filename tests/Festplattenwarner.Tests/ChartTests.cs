@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using Xunit;
@@ -13,28 +14,58 @@ namespace Festplattenwarner.Tests
         [Fact]
         public void RenderBitmapDrawsWarningsOkAndExcludedDrives()
         {
-            var result = TestData.Result(
-                TestData.Record("C:", 100, 3, warning: true),
-                TestData.Record("D:", 100, 100),
-                TestData.Record("E:", 100, 60),
-                TestData.Record("F:", 100, 10, exclusionKind: "CD/DVD"),
-                TestData.Record("G:", 100, 20, ignored: true));
-            using var chart = new ChartPanel();
-            chart.SetData(result, new AppSettings { Language = "en" });
-
-            using var bitmap = chart.RenderBitmap(900, 520);
-
-            var colors = new HashSet<int>();
-            for (var y = 0; y < bitmap.Height; y++)
+            TestData.OnUiThread(() =>
             {
-                for (var x = 0; x < bitmap.Width; x++)
+                var result = TestData.Result(
+                    TestData.Record("C:", 100, 3, warning: true),
+                    TestData.Record("D:", 100, 100),
+                    TestData.Record("E:", 100, 60),
+                    TestData.Record("F:", 100, 10, exclusionKind: "CD/DVD"),
+                    TestData.Record("G:", 100, 20, ignored: true));
+                using var chart = new ChartPanel();
+                chart.SetData(result, new AppSettings { Language = "en" });
+
+                using var bitmap = chart.RenderBitmap(900, 520);
+
+                var colors = new HashSet<int>();
+                for (var y = 0; y < bitmap.Height; y++)
                 {
-                    colors.Add(bitmap.GetPixel(x, y).ToArgb());
+                    for (var x = 0; x < bitmap.Width; x++)
+                    {
+                        colors.Add(bitmap.GetPixel(x, y).ToArgb());
+                    }
                 }
-            }
-            Assert.Contains(Warning.ToArgb(), colors);
-            Assert.Contains(Ok.ToArgb(), colors);
-            Assert.Contains(Excluded.ToArgb(), colors);
+                Assert.Contains(Warning.ToArgb(), colors);
+                Assert.Contains(Ok.ToArgb(), colors);
+                Assert.Contains(Excluded.ToArgb(), colors);
+            });
+        }
+
+        [Fact]
+        public void TrayIconTellsPausedNoCheckOkAndWarningsApart()
+        {
+            Func<ScanResult, bool, HashSet<int>> colors = (result, active) =>
+            {
+                using var icon = TrayIconFactory.Create(result, active);
+                using var bitmap = icon.ToBitmap();
+                var found = new HashSet<int>();
+                for (var y = 0; y < bitmap.Height; y++)
+                {
+                    for (var x = 0; x < bitmap.Width; x++)
+                    {
+                        found.Add(bitmap.GetPixel(x, y).ToArgb());
+                    }
+                }
+                return found;
+            };
+            var warning = TestData.Result(TestData.Record("C:", 100, 1, warning: true), TestData.Record("D:", 100, 99, exclusionKind: "RAM"));
+            var ok = TestData.Result(TestData.Record("C:", 100, 80));
+
+            Assert.Contains(Warning.ToArgb(), colors(warning, true));
+            Assert.Contains(Ok.ToArgb(), colors(ok, true));
+            Assert.DoesNotContain(Warning.ToArgb(), colors(warning, false));
+            Assert.DoesNotContain(Ok.ToArgb(), colors(null, true));
+            Assert.DoesNotContain(Warning.ToArgb(), colors(null, true));
         }
     }
 }

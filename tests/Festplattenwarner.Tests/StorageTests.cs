@@ -108,5 +108,16 @@ namespace Festplattenwarner.Tests
             Assert.Equal("Warnung", (string)rows[0]["Status"]);
             Assert.Equal("Mapped", (string)rows[1]["ExclusionKind"]);
         }
+
+        [Fact]
+        public void LogRotatesAtOneMebibyte()
+        {
+            var root = TestData.FreshRoot();
+            File.WriteAllText(RuntimePaths.LogFile, new string('x', 1048576));
+            new Logger().Info("after rotation");
+
+            Assert.Single(Directory.GetFiles(root, "Festplattenwarner-*.log"));
+            Assert.EndsWith("| INFO | after rotation" + Environment.NewLine, File.ReadAllText(RuntimePaths.LogFile));
+        }
     }
 }

@@ -692,7 +692,7 @@ namespace Festplattenwarner
 
         private void OpenDriveInExplorer(PartitionRecord record)
         {
-            string root = record.Drive.EndsWith("\\", StringComparison.Ordinal) ? record.Drive : record.Drive + "\\";
+            string root = record.Drive.EndsWith("\\", StringComparison.Ordinal) ? record.Drive : record.Drive + Path.DirectorySeparatorChar;
             try
             {
                 if (!Directory.Exists(root))
