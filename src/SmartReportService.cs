@@ -103,7 +103,11 @@ namespace Festplattenwarner
                 var header = SplitCsv(lines[0]);
                 return lines.Skip(1)
                     .Select(SplitCsv)
-                    .Select(fields => Columns.ToDictionary(c => c, c => header.IndexOf(c) >= 0 && header.IndexOf(c) < fields.Count ? fields[header.IndexOf(c)] : ""))
+                    .Select(fields => Columns.ToDictionary(c => c, c =>
+                    {
+                        var index = header.IndexOf(c);
+                        return index >= 0 && index < fields.Count ? fields[index] : "";
+                    }))
                     .ToList();
             }
         }

@@ -11,6 +11,19 @@ namespace Festplattenwarner.Tests
         private static readonly Color Ok = Color.FromArgb(45, 125, 92);
         private static readonly Color Excluded = Color.FromArgb(165, 172, 180);
 
+        private static HashSet<int> Colors(Bitmap bitmap)
+        {
+            var colors = new HashSet<int>();
+            for (var y = 0; y < bitmap.Height; y++)
+            {
+                for (var x = 0; x < bitmap.Width; x++)
+                {
+                    colors.Add(bitmap.GetPixel(x, y).ToArgb());
+                }
+            }
+            return colors;
+        }
+
         [Fact]
         public void RenderBitmapDrawsWarningsOkAndExcludedDrives()
         {
@@ -27,14 +40,7 @@ namespace Festplattenwarner.Tests
 
                 using var bitmap = chart.RenderBitmap(900, 520);
 
-                var colors = new HashSet<int>();
-                for (var y = 0; y < bitmap.Height; y++)
-                {
-                    for (var x = 0; x < bitmap.Width; x++)
-                    {
-                        colors.Add(bitmap.GetPixel(x, y).ToArgb());
-                    }
-                }
+                var colors = Colors(bitmap);
                 Assert.Contains(Warning.ToArgb(), colors);
                 Assert.Contains(Ok.ToArgb(), colors);
                 Assert.Contains(Excluded.ToArgb(), colors);
@@ -48,15 +54,7 @@ namespace Festplattenwarner.Tests
             {
                 using var icon = TrayIconFactory.Create(result, active);
                 using var bitmap = icon.ToBitmap();
-                var found = new HashSet<int>();
-                for (var y = 0; y < bitmap.Height; y++)
-                {
-                    for (var x = 0; x < bitmap.Width; x++)
-                    {
-                        found.Add(bitmap.GetPixel(x, y).ToArgb());
-                    }
-                }
-                return found;
+                return Colors(bitmap);
             };
             var warning = TestData.Result(TestData.Record("C:", 100, 1, warning: true), TestData.Record("D:", 100, 99, exclusionKind: "RAM"));
             var ok = TestData.Result(TestData.Record("C:", 100, 80));
