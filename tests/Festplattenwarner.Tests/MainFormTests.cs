@@ -300,6 +300,7 @@ namespace Festplattenwarner.Tests
             WithMainForm(new AppSettings { Language = "en", SmartWarningsEnabled = false }, form =>
             {
                 var chart = Field<ChartPanel>(form, "chart");
+                chart.Refresh();
                 var storage = Field<System.Drawing.Rectangle>(chart, "storageButtonBounds");
                 Raise(chart, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, storage.X + 5, storage.Y + 5, 0));
                 Assert.Equal("storage", Saved().ChartScaleMode);
