@@ -25,10 +25,12 @@ namespace Festplattenwarner
         [DllImport("shell32", CharSet = CharSet.Auto)]
         public static extern int SHEmptyRecycleBin(IntPtr hwnd, string pszRootPath, uint dwFlags);
 
-        [StructLayout(LayoutKind.Sequential)]
+        // shellapi.h packs this struct to 1 byte in 32-bit processes and naturally in 64-bit ones: the sizes
+        // start at a pointer's size either way, so cbSize (a DWORD) is pointer-sized here to take the padding.
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
         public struct ShQueryRbInfo
         {
-            public int cbSize;
+            public IntPtr cbSize;
             public long i64Size;
             public long i64NumItems;
         }

@@ -197,7 +197,7 @@ namespace Festplattenwarner
             try
             {
                 NativeMethods.ShQueryRbInfo info = new NativeMethods.ShQueryRbInfo();
-                info.cbSize = Marshal.SizeOf(typeof(NativeMethods.ShQueryRbInfo));
+                info.cbSize = new IntPtr(Marshal.SizeOf(typeof(NativeMethods.ShQueryRbInfo)));
                 int hr = NativeMethods.SHQueryRecycleBin(driveRoot, ref info);
                 if (hr != 0)
                 {

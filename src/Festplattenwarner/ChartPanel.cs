@@ -99,7 +99,10 @@ namespace Festplattenwarner
         {
             var bitmap = new Bitmap(width, height);
             using var g = Graphics.FromImage(bitmap);
+            Rectangle percentBounds = percentButtonBounds, storageBounds = storageButtonBounds;
             DrawChart(g, new Rectangle(0, 0, width, height));
+            percentButtonBounds = percentBounds;
+            storageButtonBounds = storageBounds;
             return bitmap;
         }
 

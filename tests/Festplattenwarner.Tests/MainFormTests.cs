@@ -217,6 +217,10 @@ namespace Festplattenwarner.Tests
 
                 grid.Sort(grid.Columns["Forecast"], System.ComponentModel.ListSortDirection.Ascending);
                 Assert.Equal("C:", grid.Rows[0].Cells["Drive"].Value);
+                // Windows Forms asks SortCompare for each pair (Mono sorts by itself): number columns compare as numbers.
+                var compare = new DataGridViewSortCompareEventArgs(grid.Columns["Total"], string.Format("{0:N1}", 100.0), string.Format("{0:N1}", 20.0), 0, 1);
+                Call(form, "OnGridSortCompare", grid, compare);
+                Assert.True(compare.Handled && compare.SortResult > 0);
 
                 Raise(grid, "OnCellClick", new DataGridViewCellEventArgs(0, 0));
                 Assert.True(Field<bool>(Field<ChartPanel>(form, "chart"), "historyMode"));
@@ -272,6 +276,7 @@ namespace Festplattenwarner.Tests
                     Field<NumericUpDown>(form, "minPercentBox").Value = 0;
                     click("Set current thresholds for this drive");
                     Assert.Equal(drive.ToUpperInvariant() + "|0|0", Saved().DriveThresholdsCsv);
+                    Assert.Equal(10, Saved().MinFreeGB);
                     Assert.Equal("OK", row().Cells["Status"].Value);
                     click("Clear drive threshold");
                     Assert.Equal("", Saved().DriveThresholdsCsv);

@@ -137,10 +137,10 @@ namespace Festplattenwarner
             helpMenu.DropDownItems.Add(Tr("SmartReport"), null, delegate { CreateSmartReport(); });
             helpMenu.DropDownItems.Add(Tr("MonthlyReport"), null, delegate { CreateMonthlyReport(true); });
             helpMenu.DropDownItems.Add(new ToolStripSeparator());
-            helpMenu.DropDownItems.Add(Tr("Help"), null, delegate { new HelpForm(settings.Language).ShowDialog(this); });
+            helpMenu.DropDownItems.Add(Tr("Help"), null, delegate { using (HelpForm form = new HelpForm(settings.Language)) { form.ShowDialog(this); } });
             helpMenu.DropDownItems.Add(Tr("UpdateCheck"), null, delegate { CheckForUpdates(); });
             helpMenu.DropDownItems.Add(Tr("ReportIssue"), null, delegate { CreateErrorReport(); });
-            helpMenu.DropDownItems.Add(Tr("About"), null, delegate { new AboutForm(settings.Language).ShowDialog(this); });
+            helpMenu.DropDownItems.Add(Tr("About"), null, delegate { using (AboutForm form = new AboutForm(settings.Language)) { form.ShowDialog(this); } });
             menu.Items.Add(fileMenu);
             menu.Items.Add(exportMenu);
             menu.Items.Add(helpMenu);
@@ -489,8 +489,8 @@ namespace Festplattenwarner
             trayMenu.Items.Add(Tr("UpdateCheck"), null, delegate { CheckForUpdates(); });
             trayMenu.Items.Add(Tr("ReportIssue"), null, delegate { CreateErrorReport(); });
             trayMenu.Items.Add(new ToolStripSeparator());
-            trayMenu.Items.Add(Tr("Help"), null, delegate { new HelpForm(settings.Language).ShowDialog(this); });
-            trayMenu.Items.Add(Tr("About"), null, delegate { new AboutForm(settings.Language).ShowDialog(this); });
+            trayMenu.Items.Add(Tr("Help"), null, delegate { using (HelpForm form = new HelpForm(settings.Language)) { form.ShowDialog(this); } });
+            trayMenu.Items.Add(Tr("About"), null, delegate { using (AboutForm form = new AboutForm(settings.Language)) { form.ShowDialog(this); } });
             trayMenu.Items.Add(new ToolStripSeparator());
             trayMenu.Items.Add(Tr("Exit"), null, delegate { ExitApplication(); });
 
@@ -607,6 +607,16 @@ namespace Festplattenwarner
 
         private void OnGridSortCompare(object sender, DataGridViewSortCompareEventArgs e)
         {
+            double first;
+            double second;
+            if (new[] { "Total", "Free", "FreePct", "Recycle", "RecycleItems" }.Contains(e.Column.Name)
+                && double.TryParse(Convert.ToString(e.CellValue1), NumberStyles.Number, CultureInfo.CurrentCulture, out first)
+                && double.TryParse(Convert.ToString(e.CellValue2), NumberStyles.Number, CultureInfo.CurrentCulture, out second))
+            {
+                e.SortResult = first.CompareTo(second);
+                e.Handled = true;
+                return;
+            }
             if (e.Column.Name != "Forecast")
             {
                 return;
@@ -739,9 +749,7 @@ namespace Festplattenwarner
                 return;
             }
 
-            settings.MinFreeGB = (double)minGbBox.Value;
-            settings.MinFreePercent = (double)minPercentBox.Value;
-            settings.SetDriveThreshold(gridMenuRecord.Drive, settings.MinFreeGB, settings.MinFreePercent);
+            settings.SetDriveThreshold(gridMenuRecord.Drive, (double)minGbBox.Value, (double)minPercentBox.Value);
             settings.Normalize();
             SettingsStore.Save(settings, logger, "set-drive-threshold");
             await RunCheckAsync(true);
@@ -1231,7 +1239,14 @@ namespace Festplattenwarner
 
         private void RebuildUiForLanguage()
         {
+            Control[] oldControls = Controls.Cast<Control>().ToArray();
             Controls.Clear();
+            tips.RemoveAll();
+            gridMenu.Dispose();
+            foreach (Control control in oldControls)
+            {
+                control.Dispose();
+            }
             BuildUi();
             BuildTray();
             ApplySettingsToControls();
