@@ -86,7 +86,7 @@ namespace Festplattenwarner
 
                     SettingsStore.EnsureAutostart(settings.StartWithWindows, logger);
                     bool minimized = mode.Contains("--autostart") || mode.Contains("--minimized");
-                    logger.Info("app starting version=" + "2026.06.02.12" + " minimized=" + minimized);
+                    logger.Info("app starting version=2026.06.02.12 minimized=" + minimized);
                     Application.Run(new MainForm(settings, logger, minimized));
                     return 0;
                 }
@@ -192,7 +192,7 @@ namespace Festplattenwarner
 
     internal static class RecycleBinService
     {
-        public static System.ValueTuple<long, long> Query(string driveRoot)
+        public static (long, long) Query(string driveRoot)
         {
             try
             {
@@ -201,13 +201,13 @@ namespace Festplattenwarner
                 int hr = NativeMethods.SHQueryRecycleBin(driveRoot, ref info);
                 if (hr != 0)
                 {
-                    return System.ValueTuple.Create(0L, 0L);
+                    return (0L, 0L);
                 }
-                return System.ValueTuple.Create(Math.Max(0L, info.i64Size), Math.Max(0L, info.i64NumItems));
+                return (Math.Max(0L, info.i64Size), Math.Max(0L, info.i64NumItems));
             }
             catch
             {
-                return System.ValueTuple.Create(0L, 0L);
+                return (0L, 0L);
             }
         }
 
@@ -304,12 +304,11 @@ namespace Festplattenwarner
 
         private static string TryProjectLocalDataRoot(string exeDir)
         {
-            string attemptedProjectRoot = ProjectRoot;
-            if (!exeDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).StartsWith(attemptedProjectRoot, StringComparison.OrdinalIgnoreCase))
+            if (!exeDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).StartsWith(ProjectRoot, StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }
-            return Path.Combine(attemptedProjectRoot, "data");
+            return Path.Combine(ProjectRoot, "data");
         }
 
         private static bool CanUse(string path)
