@@ -95,7 +95,7 @@ namespace Festplattenwarner
 
         private void UpdatePinButton()
         {
-            pinButton.Text = IsPinned ? I18n.T(settings, "TipUnpinnedPreview") : I18n.T(settings, "TipPinnedPreview");
+            pinButton.Text = IsPinned ? I18n.T(settings, "UnpinPreview") : I18n.T(settings, "PinPreview");
         }
     }
 }

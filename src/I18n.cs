@@ -147,8 +147,8 @@ namespace Festplattenwarner {
                 case "TipStatus": return de ? "OK, Warnung, ignoriert oder grauer ausgeschlossener Laufwerkstyp. Graue Laufwerke zaehlen nicht fuer Summen, Warnungen und Prognosen." : "OK, warning, ignored or gray excluded drive type. Gray drives are excluded from totals, warnings and forecasts.";
                 case "TipForecast": return de ? "Lineare Regression ueber den Verlauf des freien Speichers. Zeigt, wann das Laufwerk bei aktuellem Trend voll wird, oder dass es nicht voll wird." : "Linear regression over free-space history. Shows when the drive will fill at the current trend, or that it will not fill.";
                 case "TipShowWarningsOnly": return de ? "Reduziert nur die Tabelle auf Laufwerke mit aktiver Warnung; die Grafik bleibt der Gesamtueberblick." : "Filters only the table to drives with active warnings; the chart remains the full overview.";
-                case "TipPinnedPreview": return de ? "Anheften" : "Pin";
-                case "TipUnpinnedPreview": return de ? "Loesen" : "Unpin";
+                case "PinPreview": return de ? "Anheften" : "Pin";
+                case "UnpinPreview": return de ? "Loesen" : "Unpin";
                 default: return key;
             }
         }
