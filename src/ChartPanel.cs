@@ -260,11 +260,11 @@ namespace Festplattenwarner
             int footerY = plot.Top + headerHeight + records.Count * rowHeight + 4;
             using var footerPen = new Pen(Color.FromArgb(214, 221, 229));
             g.DrawLine(footerPen, totalX, footerY - 3, freeX + freeWidth, footerY - 3);
-            long incTotal = visible.Sum(r => r.TotalBytes);
-            long incFree = visible.Sum(r => r.FreeBytes);
+            long includedTotal = visible.Sum(r => r.TotalBytes);
+            long includedFree = visible.Sum(r => r.FreeBytes);
             g.DrawString(I18n.T(settings, "Sum"), headerFont, text, new Rectangle(labelX, footerY, labelWidth, 20), textFormat);
-            g.DrawString(FormatTb(incTotal), headerFont, text, new Rectangle(totalX, footerY, totalWidth, 20), numberFormat);
-            g.DrawString(FormatTb(incFree), headerFont, text, new Rectangle(freeX, footerY, freeWidth, 20), numberFormat);
+            g.DrawString(FormatTb(includedTotal), headerFont, text, new Rectangle(totalX, footerY, totalWidth, 20), numberFormat);
+            g.DrawString(FormatTb(includedFree), headerFont, text, new Rectangle(freeX, footerY, freeWidth, 20), numberFormat);
             int noteY = footerY + 20;
 
             if (hasMapped)
@@ -336,14 +336,14 @@ namespace Festplattenwarner
         private void DrawScaleButtons(Graphics g, Rectangle bounds, int preferredX)
         {
             const int rightMargin = 18;
-            const int threeDotWidth = 14;
+            const int leftMargin = 14;
             int buttonGap = bounds.Width < 420 ? 4 : 8;
             int height = 22;
             int buttonWidth = bounds.Width < 420 ? 74 : 86;
             int minButtonWidth = bounds.Width < 360 ? 56 : 66;
             int maxButtonWidth = Math.Max(minButtonWidth, Math.Min(buttonWidth, (Math.Max(minButtonWidth * 2 + buttonGap, bounds.Right - rightMargin - preferredX) - buttonGap) / 2));
             int totalWidth = maxButtonWidth * 2 + buttonGap;
-            int x = Math.Max(threeDotWidth, Math.Min(preferredX, bounds.Right - rightMargin - totalWidth));
+            int x = Math.Max(leftMargin, Math.Min(preferredX, bounds.Right - rightMargin - totalWidth));
             int y = 8;
 
             storageButtonBounds = new Rectangle(x + maxButtonWidth + buttonGap, y, maxButtonWidth, height);
@@ -416,9 +416,9 @@ namespace Festplattenwarner
             }
             foreach (double tick in BuildTicks(scaleMin, scaleMax))
             {
-                float yy = YFor(tick, plot, scaleMin, scaleMax);
-                g.DrawLine(grid, plot.Left, yy, plot.Right, yy);
-                g.DrawString($"{tick:N0}%", smallFont, muted, 8, yy - 8);
+                float tickY = YFor(tick, plot, scaleMin, scaleMax);
+                g.DrawLine(grid, plot.Left, tickY, plot.Right, tickY);
+                g.DrawString($"{tick:N0}%", smallFont, muted, 8, tickY - 8);
             }
             g.DrawRectangle(axis, plot);
 
@@ -475,14 +475,14 @@ namespace Festplattenwarner
             int barHeight = Math.Max(6, Math.Min(14, rowHeight - 7));
             int fontSize = Math.Max(8, Math.Min(12, rowHeight - 3));
             int labelX = width < 430 ? 120 : 190;
-            int sizeX = 70;
+            int sizeWidth = 70;
             for (int i = 0; i < records.Count; i++)
             {
                 var r = records[i];
                 int y = top + i * rowHeight;
                 int fillY = y + 4;
-                int barX = labelX + sizeX + 34;
-                int barW = Math.Max(40, width - labelX - sizeX - 160);
+                int barX = labelX + sizeWidth + 34;
+                int barW = Math.Max(40, width - labelX - sizeWidth - 160);
                 double value = settings.UseStorageScale ? (r.TotalBytes - r.FreeBytes) / (double)Math.Max(1L, max) : r.UsedPercent / 100.0;
                 int fillW = Math.Max(1, (int)Math.Round(barW * Compat.Clamp(value, 0.0, 1.0)));
                 string color = r.IsExcludedFromCalculations ? "#a5acb4" : r.IsWarning ? "#d64b3c" : "#2d7d5c";

@@ -896,9 +896,9 @@ namespace Festplattenwarner
                     row.DefaultCellStyle.ForeColor = Color.FromArgb(35, 43, 53);
                 }
 
-                string name = I18n.T(settings, "DriveHistoryTitle") + " | " + I18n.T(settings, "OpenDriveInExplorer");
-                row.Cells["Drive"].ToolTipText = name;
-                row.Cells["Label"].ToolTipText = name;
+                string driveTip = I18n.T(settings, "DriveHistoryTitle") + " | " + I18n.T(settings, "OpenDriveInExplorer");
+                row.Cells["Drive"].ToolTipText = driveTip;
+                row.Cells["Label"].ToolTipText = driveTip;
                 row.Cells["Fs"].ToolTipText = string.IsNullOrWhiteSpace(record.Message) ? Tr("TipType") : record.Message;
                 row.Cells["Total"].ToolTipText = string.Format("{0} {1:N1} TB.", Tr("TipTotal"), record.TotalTB);
                 row.Cells["Free"].ToolTipText = string.Format("{0} {1:N1} TB.", Tr("TipFree"), record.FreeTB);
